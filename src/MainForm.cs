@@ -269,8 +269,11 @@ public class MainForm : Form
             }
         }
 
-        SetState(PatcherState.UpToDate);
-        SetStatus("Ready. Press Start Game to play.");
+        // The first check sets the state and the status line; the timers keep looking after it.
+        await CheckForUpdatesAsync();
+        StartUpdatePolling();
+        StartUiPolling();
+        _ = CheckPatcherUiUpdateAsync();
         await RefreshNewsAsync();
     }
 
@@ -1579,12 +1582,25 @@ public class MainForm : Form
             return;
         }
 
+        string? installProblem = GameInstallCheck.Describe(_gameRoot);
+        if (installProblem != null)
+        {
+            SetStatus("The game install is incomplete.");
+            MessageBox.Show(this, installProblem, "Seldatia", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+        string? installWarning = GameInstallCheck.DescribeWarnings(_gameRoot);
+        if (installWarning != null)
+            MessageBox.Show(this, installWarning, "Seldatia", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+
         actionButton.Enabled = false;
         SetStatus("Starting game...");
         ShowProgress();
         SetProgress(0d);
 
-        var verdict = new IntegrityVerdict(null, "");
+        IntegrityVerdict? verdict = await VerifyIntegrityBeforeLaunchAsync();
+        // The check has already re-enabled the button and told the player why.
+        if (verdict == null) return;
 
         try
         {

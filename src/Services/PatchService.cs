@@ -119,13 +119,11 @@ public sealed class PatchService : IDisposable
                 if (!response.IsSuccessStatusCode)
                 {
                     throw new HttpRequestException(
-                        $"Could not download '{entry.Path}' from {entry.Url}: HTTP {(int)response.StatusCode} ({response.ReasonPhrase}).",
-                        null,
-                        response.StatusCode);
+                        $"Could not download '{entry.Path}' from {entry.Url}: HTTP {(int)response.StatusCode} ({response.ReasonPhrase}).");
                 }
 
-                await using var source = await response.Content.ReadAsStreamAsync(ct);
-                await using var dest = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var source = await response.Content.ReadAsStreamAsync(ct);
+                using var dest = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None);
 
                 var buffer = new byte[81920];
                 int read;
@@ -160,7 +158,7 @@ public sealed class PatchService : IDisposable
     /// Turns a manifest path into a full path and rejects any that resolves outside the game
     /// folder, for example "..\x.exe".
     /// </summary>
-    private static string ResolveUnderRoot(string gameRoot, string entryPath)
+    internal static string ResolveUnderRoot(string gameRoot, string entryPath)
     {
         // An empty game root means the current directory.
         var root = Path.GetFullPath(string.IsNullOrEmpty(gameRoot) ? "." : gameRoot);
@@ -176,10 +174,10 @@ public sealed class PatchService : IDisposable
         return full;
     }
 
-    private static async Task<string> ComputeSha256Async(string path, CancellationToken ct)
+    internal static async Task<string> ComputeSha256Async(string path, CancellationToken ct)
     {
         using var sha256 = SHA256.Create();
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var hash = await sha256.ComputeHashAsync(stream, ct);
         // Lowercase hex; callers still compare case-insensitively, so manifests may use either
         // case.

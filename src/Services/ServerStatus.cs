@@ -187,7 +187,7 @@ public sealed class ServerStatusService : IDisposable
         {
             using var response = await Http.GetAsync(apiUrl, token);
             response.EnsureSuccessStatusCode();
-            await using var stream = await response.Content.ReadAsStreamAsync(token);
+            using var stream = await response.Content.ReadAsStreamAsync(token);
             using var document = await JsonDocument.ParseAsync(stream, cancellationToken: token);
 
             // Accept either field name, in this order.
