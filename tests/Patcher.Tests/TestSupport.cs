@@ -103,3 +103,11 @@ internal static class Sha
 
     public static string Hex(string text) => Hex(Encoding.UTF8.GetBytes(text));
 }
+
+/// <summary>
+/// Reports on the calling thread, so every value is in by the time the awaited call returns.
+/// </summary>
+internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
+}

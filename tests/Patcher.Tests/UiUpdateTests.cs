@@ -57,7 +57,7 @@ public class UiUpdateTests
         };
         var reports = new List<double>();
 
-        await PatcherUiUpdateService.StageAsync(entries, new SyncProgress(reports.Add), CancellationToken.None);
+        await PatcherUiUpdateService.StageAsync(entries, new SyncProgress<double>(reports.Add), CancellationToken.None);
 
         var staging = Path.Combine(AppContext.BaseDirectory, "UiUpdateStaging");
         Assert.Equal("new launcher", File.ReadAllText(Path.Combine(staging, "Patcher.exe")));
@@ -74,14 +74,7 @@ public class UiUpdateTests
         var entry = Entry("Patcher.exe", "expected", server.Serve("launcher/Patcher.exe", "tampered"));
 
         await Assert.ThrowsAsync<InvalidDataException>(() =>
-            PatcherUiUpdateService.StageAsync(new List<UiFileEntry> { entry }, new SyncProgress(_ => { }), CancellationToken.None));
+            PatcherUiUpdateService.StageAsync(new List<UiFileEntry> { entry }, new SyncProgress<double>(_ => { }), CancellationToken.None));
     }
 }
 
-/// <summary>
-/// Reports on the calling thread, so the values are all in by the time the awaited call returns.
-/// </summary>
-internal sealed class SyncProgress(Action<double> report) : IProgress<double>
-{
-    public void Report(double value) => report(value);
-}
