@@ -56,11 +56,13 @@ public class GameInstallCheckTests
     }
 
     [Fact]
-    public void ArchiveInAFolderThatDataIniNames_IsFound()
+    public void ArchiveNotNamedInDataIni_IsFoundInTheRootOrAFolderDataIniNames()
     {
-        using var game = Install(dataIni: "[Data]\n1=packs\\data.grf\n2=extra/bootorg.gat\n", files: new[] { "packs/data.grf", "extra/rdata.grf" });
+        using var folders = Install(dataIni: "[Data]\n1=packs\\data.grf\n2=extra/bootorg.gat\n", files: new[] { "packs/data.grf", "extra/rdata.grf" });
+        using var root = Install(dataIni: "[Data]\n1=data.grf\n", files: new[] { "data.grf", "rdata.grf" });
 
-        Assert.Null(GameInstallCheck.Describe(game.Path));
+        Assert.Null(GameInstallCheck.Describe(folders.Path));
+        Assert.Null(GameInstallCheck.Describe(root.Path));
     }
 
     [Fact]
