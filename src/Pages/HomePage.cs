@@ -59,43 +59,30 @@ public sealed class HomePage : UserControl
         foreach (Control old in _newsList.Controls.Cast<Control>().ToList())
             old.Dispose();
 
+        // Every cell of the list is a plain label on the page's artwork.
+        Label Cell(string content, Color color, Font font, int x, int y) => new()
+        {
+            Text = content,
+            AutoSize = true,
+            BackColor = Color.Transparent,
+            ForeColor = color,
+            Font = font,
+            UseMnemonic = false,
+            Location = new Point(x, y),
+        };
+
         if (items.Count == 0)
-            _newsList.Controls.Add(new Label { Text = "No news right now.", AutoSize = true, ForeColor = text, BackColor = Color.Transparent, Font = new Font("Segoe UI", 10f) });
+            _newsList.Controls.Add(Cell("No news right now.", text, new Font("Segoe UI", 10f), 0, 0));
 
         for (var i = 0; i < items.Count; i++)
         {
             var item = items[i];
-            var tag = new Label
-            {
-                Text = string.IsNullOrWhiteSpace(item.Tag) ? "News" : item.Tag,
-                AutoSize = true,
-                Padding = new Padding(6, 2, 6, 2),
-                BackColor = accent,
-                ForeColor = _skin.ParseColor(_skin.ButtonTextColor, Color.White),
-                Font = new Font("Segoe UI", 8.5f, FontStyle.Bold),
-                UseMnemonic = false,
-                Location = new Point(0, i * RowHeight + 6),
-            };
-            var date = new Label
-            {
-                Text = item.Date,
-                AutoSize = true,
-                BackColor = Color.Transparent,
-                ForeColor = Color.FromArgb(160, text.R, text.G, text.B),
-                Font = new Font("Segoe UI", 9f),
-                UseMnemonic = false,
-                Location = new Point(96, i * RowHeight + 7),
-            };
-            var title = new Label
-            {
-                Text = item.Title,
-                AutoSize = true,
-                BackColor = Color.Transparent,
-                ForeColor = text,
-                Font = new Font("Segoe UI", 11f, FontStyle.Bold),
-                UseMnemonic = false,
-                Location = new Point(200, i * RowHeight + 4),
-            };
+            var tag = Cell(string.IsNullOrWhiteSpace(item.Tag) ? "News" : item.Tag, _skin.ParseColor(_skin.ButtonTextColor, Color.White),
+                new Font("Segoe UI", 8.5f, FontStyle.Bold), 0, i * RowHeight + 6);
+            tag.BackColor = accent;
+            tag.Padding = new Padding(6, 2, 6, 2);
+            var date = Cell(item.Date, Color.FromArgb(160, text.R, text.G, text.B), new Font("Segoe UI", 9f), 110, i * RowHeight + 7);
+            var title = Cell(item.Title, text, new Font("Segoe UI", 11f, FontStyle.Bold), 220, i * RowHeight + 4);
             foreach (var label in new[] { tag, date, title })
             {
                 label.Cursor = Cursors.Hand;
