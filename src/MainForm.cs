@@ -1506,6 +1506,9 @@ public class MainForm : Form
 
     private void OnPatchProgress(PatchProgress p)
     {
+        // Progress<T> posts its reports, so the last ones arrive after the download has finished
+        // and would overwrite the outcome; they only count while downloading.
+        if (_state != PatcherState.Downloading) return;
         // For example, "[3/12] data/file.grf".
         SetStatus($"[{p.FilesDone}/{p.FilesTotal}] {p.CurrentFile}");
         SetProgress(p.Percent);
