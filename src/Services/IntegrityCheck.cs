@@ -38,7 +38,8 @@ internal static class IntegrityCheck
             if (!info.Exists)
                 return new IntegrityVerdict(baseline, entry.Path + " is missing.");
 
-            if (info.Length != entry.Size ||
+            // A size of 0 came from a manifest that skips the length check; the hash still decides.
+            if ((entry.Size > 0 && info.Length != entry.Size) ||
                 !string.Equals(await PatchService.ComputeSha256Async(info.FullName, ct), entry.Sha256, StringComparison.OrdinalIgnoreCase))
                 return new IntegrityVerdict(baseline, entry.Path + " was modified.");
         }

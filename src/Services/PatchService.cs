@@ -138,9 +138,10 @@ public sealed class PatchService : IDisposable
             }
 
             // Partial files must never be served  -> verify before swapping in
+            // A size of 0 in the manifest skips the length check, as it does in the scan.
             var hash = await ComputeSha256Async(tempPath, ct);
             var tempInfo = new FileInfo(tempPath);
-            if (tempInfo.Length != entry.Size || !hash.Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
+            if ((entry.Size > 0 && tempInfo.Length != entry.Size) || !hash.Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(tempPath);
                 throw new InvalidDataException(

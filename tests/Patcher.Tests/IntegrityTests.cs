@@ -62,6 +62,21 @@ public class IntegrityTests
     }
 
     [Fact]
+    public async Task Baseline_FromAManifestWithoutSizes_ChecksTheHashAlone()
+    {
+        using var game = new TempDir();
+        game.Write("data.grf", "archive");
+        var manifest = ManifestFor(game, "7", "data.grf");
+        manifest.Files[0].Size = 0;
+        IntegrityBaseline.Save(manifest, game.Path);
+        var baseline = IntegrityBaseline.Load(game.Path)!;
+
+        Assert.True((await IntegrityCheck.VerifyAsync(baseline, game.Path, CancellationToken.None)).IsClean);
+        game.Write("data.grf", "archive plus");
+        Assert.Equal("data.grf was modified.", (await IntegrityCheck.VerifyAsync(baseline, game.Path, CancellationToken.None)).Problem);
+    }
+
+    [Fact]
     public void Baseline_EditedOnDisk_IsRefused()
     {
         using var game = new TempDir();

@@ -52,6 +52,22 @@ public class PatchServiceTests
     }
 
     [Fact]
+    public async Task ApplyPatch_ManifestSizeOfZero_InstallsByTheHashAlone()
+    {
+        using var server = new TestHttpServer();
+        using var game = new TempDir();
+        game.Write("data.grf", "installed");
+        var entry = Entry(server, "data.grf", "patched");
+        entry.Size = 0;
+        using var service = new PatchService();
+
+        var outdated = await service.GetOutdatedFilesAsync(new PatchManifest { Files = { entry } }, game.Path, CancellationToken.None);
+        await service.ApplyPatchAsync(outdated, game.Path, new SyncProgress<PatchProgress>(_ => { }), CancellationToken.None);
+
+        Assert.Equal("patched", File.ReadAllText(Path.Combine(game.Path, "data.grf")));
+    }
+
+    [Fact]
     public async Task ApplyPatch_ServerError_ThrowsBeforeWritingAnything()
     {
         using var server = new TestHttpServer();
