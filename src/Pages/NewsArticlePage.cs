@@ -93,6 +93,8 @@ public sealed class NewsArticlePage : UserControl
         _openLink.LinkColor = accent;
         _openLink.ActiveLinkColor = accent;
 
+        // A new article opens at its top, not at the scroll offset of the one before.
+        AutoScrollPosition = Point.Empty;
         LoadHeroAsync(item.Image);
         LayoutContent();
     }
@@ -143,7 +145,9 @@ public sealed class NewsArticlePage : UserControl
         // Example: at Width 800 with a 17px scroll bar, Max(132, 800 - 32 - 17) - 32 gives 719;
         // the 132 floor keeps the content at least 100px wide when the page is narrow.
         var contentWidth = Math.Max(132, Width - pad - SystemInformation.VerticalScrollBarWidth) - pad;
-        var y = 64;
+        // Child locations are client coordinates, so a scrolled page places them from its
+        // scrolled origin (AutoScrollPosition.Y is 0 or negative).
+        var y = 64 + AutoScrollPosition.Y;
         if (_hero.Visible && _hero.Image != null)
         {
             // Example: a 719px content width gives a hero 301px tall; the height is capped at 320.
@@ -174,7 +178,7 @@ public sealed class NewsArticlePage : UserControl
         var bodySize = TextRenderer.MeasureText(_body.Text, _body.Font, new Size(contentWidth, int.MaxValue), TextFormatFlags.WordBreak);
         _body.Bounds = new Rectangle(pad, y, contentWidth, Math.Max(40, bodySize.Height + 8));
         // The scroll extent follows the body's bottom edge, so the body must be placed last.
-        AutoScrollMinSize = new Size(0, _body.Bottom + 32);
+        AutoScrollMinSize = new Size(0, _body.Bottom - AutoScrollPosition.Y + 32);
     }
 
     private void OpenExternal()

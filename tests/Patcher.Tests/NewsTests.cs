@@ -1,3 +1,5 @@
+using Patcher.Models;
+using Patcher.Pages;
 using Patcher.Services;
 using Xunit;
 
@@ -62,5 +64,30 @@ public class NewsTests
         Assert.Equal(local, await NewsImageCache.ResolveAsync("hero.png", p => Path.Combine(dir.Path, p), CancellationToken.None));
         Assert.Null(await NewsImageCache.ResolveAsync("gone.png", p => Path.Combine(dir.Path, p), CancellationToken.None));
         Assert.Null(await NewsImageCache.ResolveAsync(server.BaseUrl + "missing.png", p => p, CancellationToken.None));
+    }
+
+    [Fact]
+    public void ArticlePage_ResizedOrReplacedWhileScrolled_KeepsItsLayoutAndScrollExtent()
+    {
+        using var form = new Form { ClientSize = new Size(800, 300) };
+        var page = new NewsArticlePage { Dock = DockStyle.Fill };
+        form.Controls.Add(page);
+        page.Initialize(new SkinConfig());
+        form.Show();
+        var article = new NewsItem { Title = "Patch 2", Description = string.Join(" ", Enumerable.Repeat("New maps and fixes.", 300)) };
+        page.Show(article);
+        var extent = page.AutoScrollMinSize.Height;
+        page.AutoScrollPosition = new Point(0, 200);
+        Assert.Equal(-200, page.AutoScrollPosition.Y);
+
+        form.ClientSize = new Size(800, 280);
+
+        Assert.Equal(extent, page.AutoScrollMinSize.Height);
+        // The tag sits 64px below the top of the article, wherever the page is scrolled.
+        Assert.Equal(64, page.Controls[1].Top - page.AutoScrollPosition.Y);
+        // Another article opens at its top.
+        page.Show(article);
+        Assert.Equal(0, page.AutoScrollPosition.Y);
+        Assert.Equal(64, page.Controls[1].Top);
     }
 }
