@@ -1833,6 +1833,8 @@ public class MainForm : Form
 
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
+        _rankingIconTimer.Stop();
+        _rankingIconTimer.Dispose();
         _clockTimer?.Stop();
         _clockTimer?.Dispose();
         _statusTimer?.Stop();

@@ -22,7 +22,8 @@ internal static class Program
             if (string.IsNullOrWhiteSpace(name))
                 return null;
             var currentPid = Environment.ProcessId;
-            foreach (var candidate in System.Diagnostics.Process.GetProcessesByName(name))
+            var candidates = System.Diagnostics.Process.GetProcessesByName(name);
+            foreach (var candidate in candidates)
             {
                 // Every Process returned must be disposed, including our own and any that are
                 // skipped.
@@ -34,7 +35,11 @@ internal static class Program
                     {
                         // MainModule can throw for a process this one cannot inspect; that
                         // candidate is skipped and the next is tried.
-                        return candidate.MainModule?.FileName;
+                        var path = candidate.MainModule?.FileName;
+                        // Returning leaves the rest of the array undisposed, so they go here.
+                        foreach (var rest in candidates)
+                            rest.Dispose();
+                        return path;
                     }
                     catch
                     {

@@ -30,7 +30,12 @@ public static class ErrorLogger
                 Directory.CreateDirectory(ErrorsDirectory);
                 List<ErrorLogEntry> entries = new();
                 if (File.Exists(ErrorsFile))
-                    entries = JsonSerializer.Deserialize<List<ErrorLogEntry>>(File.ReadAllText(ErrorsFile), JsonOptions) ?? new();
+                {
+                    // A file left malformed (a write cut short) is started afresh; otherwise every
+                    // later entry would be dropped with it.
+                    try { entries = JsonSerializer.Deserialize<List<ErrorLogEntry>>(File.ReadAllText(ErrorsFile), JsonOptions) ?? new(); }
+                    catch (JsonException) { }
+                }
                 entries.Add(new ErrorLogEntry { Timestamp = DateTime.Now, Message = message, Details = ex?.ToString() });
                 File.WriteAllText(ErrorsFile, JsonSerializer.Serialize(entries, JsonOptions));
             }
