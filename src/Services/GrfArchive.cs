@@ -77,7 +77,7 @@ internal sealed class GrfArchive : IDisposable
             }
 
             // Like entry offsets, the index offset counts from the end of the 46-byte header.
-            stream.Seek(46 + indexOffset, SeekOrigin.Begin);
+            stream.Seek(HeaderLength + indexOffset, SeekOrigin.Begin);
 
             var prefix = new byte[8];
             // The table starts with two u32 values. Only the first, the packed size, is used; the
@@ -160,7 +160,7 @@ internal sealed class GrfArchive : IDisposable
         {
             // Every Read moves the one shared stream position, so calls on one instance must not
             // overlap.
-            _stream.Seek(46 + entry.Offset, SeekOrigin.Begin);
+            _stream.Seek(HeaderLength + entry.Offset, SeekOrigin.Begin);
             var block = new byte[entry.CompressedAligned];
             _stream.ReadExactly(block, 0, block.Length);
             return Inflate(block);
