@@ -12,15 +12,15 @@ internal static class SprReader
     {
         try
         {
-            if (spr == null || spr.Length < 8 || spr[0] != (byte)'S' || spr[1] != (byte)'P') return null;
+            if (spr == null || spr.Length < 8 || spr[0] != 'S' || spr[1] != 'P') return null;
             // The version is two bytes, minor then major; folding them into major*10+minor gives
             // e.g. 2.1 as 21, so later checks compare one number.
-            int minor = spr[2], major = spr[3] * 10 + minor;
+            int minor = spr[2], version = spr[3] * 10 + minor;
             int p = 4;
             int indexedCount = BitConverter.ToUInt16(spr, p); p += 2;
             // From version 21 on, the header also holds a count of RGBA frames, which is skipped;
             // only indexed frames are read here.
-            if (major >= 21) p += 2; // RGBA count
+            if (version >= 21) p += 2; // RGBA count
             if (frameIndex < 0 || frameIndex >= indexedCount) return null;
             // The palette is taken as the final 1024 bytes, 256 entries of four bytes each, so a
             // shorter file cannot hold one.
@@ -35,7 +35,7 @@ internal static class SprReader
                 int height = BitConverter.ToUInt16(spr, p + 2);
                 p += 4;
                 byte[] indices;
-                if (major >= 21)
+                if (version >= 21)
                 {
                     int compSize = BitConverter.ToUInt16(spr, p); p += 2;
                     // Version 21 and later store each frame zero-run compressed, prefixed by its
