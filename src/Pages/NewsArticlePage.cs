@@ -127,11 +127,11 @@ public sealed class NewsArticlePage : UserControl
             // it.
             using var stream = new MemoryStream(bytes);
             using var source = Image.FromStream(stream);
-            var image2 = new Bitmap(source);
+            var bitmap = new Bitmap(source);
             // The token is checked again after decoding because the read itself can finish after a
             // newer article has cleared the picture.
-            if (token.IsCancellationRequested || IsDisposed) { image2.Dispose(); return; }
-            _hero.Image = image2;
+            if (token.IsCancellationRequested || IsDisposed) { bitmap.Dispose(); return; }
+            _hero.Image = bitmap;
             _hero.Visible = true;
             LayoutContent();
         }
