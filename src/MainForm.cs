@@ -89,9 +89,9 @@ public class MainForm : Form
     private System.ComponentModel.IContainer? components;
     private Panel titleBar;
     private Label titleLabel;
-    private LinkLabel privacyLink;
+    private LinkLabel rankingsLink;
     private Label sep1Label;
-    private LinkLabel termsLink;
+    private LinkLabel serverStatusLink;
     private Label sep2Label;
     private LinkLabel rulesLink;
     private Label serverTimeCaption;
@@ -103,7 +103,7 @@ public class MainForm : Form
     private Panel sidebarPanel;
     private NavButton navWebsiteButton;
     private NavButton navRegisterButton;
-    private NavButton navForumButton;
+    private NavButton navPatchNotesButton;
     private NavButton navPurchaseButton;
     private NavButton navVoteButton;
     private NavButton navServerInfoButton;
@@ -211,7 +211,7 @@ public class MainForm : Form
     }
 
     /// <summary>
-    /// A new array is built on every access. navForumButton is left out, so ApplySkin and
+    /// A new array is built on every access. navPatchNotesButton is left out, so ApplySkin and
     /// SetSelectedNav never restyle it.
     /// </summary>
     private NavButton[] NavButtons => new[]
@@ -320,15 +320,15 @@ public class MainForm : Form
 
     private void LayoutTopBar()
     {
-        int top = (titleBar.Height - privacyLink.PreferredHeight) / 2;
+        int top = (titleBar.Height - rankingsLink.PreferredHeight) / 2;
 
         int left = 14;
-        foreach (Control control in new Control[] { privacyLink, _rankingIcon, sep1Label, termsLink, sep2Label, rulesLink })
+        foreach (Control control in new Control[] { rankingsLink, _rankingIcon, sep1Label, serverStatusLink, sep2Label, rulesLink })
         {
             control.Location = new Point(left, top);
-            // privacyLink gets only a 2 px gap so the ranking icon sits beside it. Every other
+            // rankingsLink gets only a 2 px gap so the ranking icon sits beside it. Every other
             // item is followed by 8 px.
-            left += control.PreferredSize.Width + (control == privacyLink ? 2 : 8);
+            left += control.PreferredSize.Width + (control == rankingsLink ? 2 : 8);
         }
 
         // The right-hand group is laid out right to left from just inside the two 40 px window
@@ -479,8 +479,8 @@ public class MainForm : Form
 
         (string url, string what) = tag switch
         {
-            "Privacy" => ("https://portal.example/?module=ranking&action=character", "Rankings"),
-            "Terms" => ("https://portal.example/?module=server&action=status", "Server status"),
+            "Rankings" => ("https://portal.example/?module=ranking&action=character", "Rankings"),
+            "ServerStatus" => ("https://portal.example/?module=server&action=status", "Server status"),
             "Rules" => ("https://portal.example/?module=rules", "Server Rules"),
             _ => ("", tag),
         };
@@ -566,7 +566,7 @@ public class MainForm : Form
 
     private void SetPatchNotesBadge(bool hasUpdate)
     {
-        void Apply() => navForumButton.ShowBadge = hasUpdate;
+        void Apply() => navPatchNotesButton.ShowBadge = hasUpdate;
 
         if (InvokeRequired)
         {
@@ -762,7 +762,7 @@ public class MainForm : Form
     /// <summary>Hides the Patch Notes tab and moves the buttons below it up into its place.</summary>
     private void HidePatchNotesTab()
     {
-        NavButton tab = navForumButton;
+        NavButton tab = navPatchNotesButton;
         if (tab.Parent == null) return;
 
         foreach (Control control in tab.Parent.Controls)
@@ -779,7 +779,7 @@ public class MainForm : Form
     private void ShowPatchNotesPage()
     {
         NavigateTo(_patchNotesPage);
-        SetSelectedNav(navForumButton);
+        SetSelectedNav(navPatchNotesButton);
     }
 
     private void OpenExternalLink(string url, string what)
@@ -2032,9 +2032,9 @@ public class MainForm : Form
     {
         titleBar = new Panel();
         titleLabel = new Label();
-        privacyLink = new LinkLabel();
+        rankingsLink = new LinkLabel();
         sep1Label = new Label();
-        termsLink = new LinkLabel();
+        serverStatusLink = new LinkLabel();
         sep2Label = new Label();
         rulesLink = new LinkLabel();
         serverTimeCaption = new Label();
@@ -2046,7 +2046,7 @@ public class MainForm : Form
         sidebarPanel = new Panel();
         navWebsiteButton = new NavButton();
         navRegisterButton = new NavButton();
-        navForumButton = new NavButton();
+        navPatchNotesButton = new NavButton();
         navPurchaseButton = new NavButton();
         navVoteButton = new NavButton();
         navServerInfoButton = new NavButton();
@@ -2075,9 +2075,9 @@ public class MainForm : Form
         //
         titleBar.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         titleBar.BackColor = Color.Transparent;
-        titleBar.Controls.Add(privacyLink);
+        titleBar.Controls.Add(rankingsLink);
         titleBar.Controls.Add(sep1Label);
-        titleBar.Controls.Add(termsLink);
+        titleBar.Controls.Add(serverStatusLink);
         titleBar.Controls.Add(sep2Label);
         titleBar.Controls.Add(rulesLink);
         titleBar.Controls.Add(serverTimeCaption);
@@ -2107,20 +2107,20 @@ public class MainForm : Form
         titleLabel.TextAlign = ContentAlignment.MiddleLeft;
         titleLabel.MouseDown += TitleBar_MouseDown;
         //
-        // privacyLink
+        // rankingsLink
         //
-        privacyLink.AutoSize = true;
-        privacyLink.BackColor = Color.Transparent;
-        privacyLink.Font = new Font("Segoe UI", 8f, FontStyle.Bold);
-        privacyLink.LinkColor = Color.FromArgb(245, 200, 60);
-        privacyLink.ActiveLinkColor = Color.White;
-        privacyLink.LinkBehavior = LinkBehavior.HoverUnderline;
-        privacyLink.Location = new Point(14, 9);
-        privacyLink.Name = "privacyLink";
-        privacyLink.TabStop = false;
-        privacyLink.Text = "Rankings";
-        privacyLink.Tag = "Privacy";
-        privacyLink.LinkClicked += TopBarLink_LinkClicked;
+        rankingsLink.AutoSize = true;
+        rankingsLink.BackColor = Color.Transparent;
+        rankingsLink.Font = new Font("Segoe UI", 8f, FontStyle.Bold);
+        rankingsLink.LinkColor = Color.FromArgb(245, 200, 60);
+        rankingsLink.ActiveLinkColor = Color.White;
+        rankingsLink.LinkBehavior = LinkBehavior.HoverUnderline;
+        rankingsLink.Location = new Point(14, 9);
+        rankingsLink.Name = "rankingsLink";
+        rankingsLink.TabStop = false;
+        rankingsLink.Text = "Rankings";
+        rankingsLink.Tag = "Rankings";
+        rankingsLink.LinkClicked += TopBarLink_LinkClicked;
         //
         // sep1Label
         //
@@ -2132,20 +2132,20 @@ public class MainForm : Form
         sep1Label.Name = "sep1Label";
         sep1Label.Text = "|";
         //
-        // termsLink
+        // serverStatusLink
         //
-        termsLink.AutoSize = true;
-        termsLink.BackColor = Color.Transparent;
-        termsLink.Font = new Font("Segoe UI", 8f);
-        termsLink.LinkColor = Color.FromArgb(198, 203, 212);
-        termsLink.ActiveLinkColor = Color.White;
-        termsLink.LinkBehavior = LinkBehavior.HoverUnderline;
-        termsLink.Location = new Point(0, 9);
-        termsLink.Name = "termsLink";
-        termsLink.TabStop = false;
-        termsLink.Text = "Server status";
-        termsLink.Tag = "Terms";
-        termsLink.LinkClicked += TopBarLink_LinkClicked;
+        serverStatusLink.AutoSize = true;
+        serverStatusLink.BackColor = Color.Transparent;
+        serverStatusLink.Font = new Font("Segoe UI", 8f);
+        serverStatusLink.LinkColor = Color.FromArgb(198, 203, 212);
+        serverStatusLink.ActiveLinkColor = Color.White;
+        serverStatusLink.LinkBehavior = LinkBehavior.HoverUnderline;
+        serverStatusLink.Location = new Point(0, 9);
+        serverStatusLink.Name = "serverStatusLink";
+        serverStatusLink.TabStop = false;
+        serverStatusLink.Text = "Server status";
+        serverStatusLink.Tag = "ServerStatus";
+        serverStatusLink.LinkClicked += TopBarLink_LinkClicked;
         //
         // sep2Label
         //
@@ -2258,7 +2258,7 @@ public class MainForm : Form
         sidebarPanel.BackColor = Color.FromArgb(16, 21, 31);
         sidebarPanel.Controls.Add(navWebsiteButton);
         sidebarPanel.Controls.Add(navRegisterButton);
-        sidebarPanel.Controls.Add(navForumButton);
+        sidebarPanel.Controls.Add(navPatchNotesButton);
         sidebarPanel.Controls.Add(navPurchaseButton);
         sidebarPanel.Controls.Add(navVoteButton);
         sidebarPanel.Controls.Add(navServerInfoButton);
@@ -2310,25 +2310,25 @@ public class MainForm : Form
         navRegisterButton.UseVisualStyleBackColor = false;
         navRegisterButton.Click += NavButton_Click;
         //
-        // navForumButton
+        // navPatchNotesButton
         //
-        navForumButton.BackColor = Color.Transparent;
-        navForumButton.FlatAppearance.BorderSize = 0;
-        navForumButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(30, 255, 255, 255);
-        navForumButton.FlatStyle = FlatStyle.Flat;
-        navForumButton.AutoSize = false;
-        navForumButton.Font = new Font("Segoe UI", 7f);
-        navForumButton.ForeColor = Color.FromArgb(198, 203, 212);
-        navForumButton.Location = new Point(0, 188);
-        navForumButton.Name = "navForumButton";
-        navForumButton.Size = new Size(170, 86);
-        navForumButton.TabIndex = 2;
-        navForumButton.TabStop = false;
-        navForumButton.Tag = "PatchNotes";
-        navForumButton.Text = "   Patch Notes";
-        navForumButton.TextAlign = ContentAlignment.MiddleLeft;
-        navForumButton.UseVisualStyleBackColor = false;
-        navForumButton.Click += NavButton_Click;
+        navPatchNotesButton.BackColor = Color.Transparent;
+        navPatchNotesButton.FlatAppearance.BorderSize = 0;
+        navPatchNotesButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(30, 255, 255, 255);
+        navPatchNotesButton.FlatStyle = FlatStyle.Flat;
+        navPatchNotesButton.AutoSize = false;
+        navPatchNotesButton.Font = new Font("Segoe UI", 7f);
+        navPatchNotesButton.ForeColor = Color.FromArgb(198, 203, 212);
+        navPatchNotesButton.Location = new Point(0, 188);
+        navPatchNotesButton.Name = "navPatchNotesButton";
+        navPatchNotesButton.Size = new Size(170, 86);
+        navPatchNotesButton.TabIndex = 2;
+        navPatchNotesButton.TabStop = false;
+        navPatchNotesButton.Tag = "PatchNotes";
+        navPatchNotesButton.Text = "   Patch Notes";
+        navPatchNotesButton.TextAlign = ContentAlignment.MiddleLeft;
+        navPatchNotesButton.UseVisualStyleBackColor = false;
+        navPatchNotesButton.Click += NavButton_Click;
         //
         // navPurchaseButton
         //
