@@ -447,9 +447,8 @@ public class MainForm : Form
             button.SeparatorColor = _sidebarSeparatorColor;
         }
 
-        Color viewportColor = _skin.ParseColor(_skin.ViewportColor, Color.FromArgb(11, 15, 23));
-        viewportPanel.BackColor = viewportColor;
-        mainAreaPanel.BackColor = viewportColor;
+        viewportPanel.BackColor = viewport;
+        mainAreaPanel.BackColor = viewport;
 
         string backgroundPath = _skin.ResolvePath(_skin.BackgroundImage);
         if (File.Exists(backgroundPath))
@@ -1918,8 +1917,7 @@ public class MainForm : Form
         Icon? icon = LoadSkinIcon();
         if (icon != null)
         {
-            ContextMenuStrip menu = BuildTrayMenu();
-            _trayIcon = new NotifyIcon { Icon = icon, Text = _skin.WindowTitle, ContextMenuStrip = menu, Visible = true };
+            _trayIcon = new NotifyIcon { Icon = icon, Text = _skin.WindowTitle, ContextMenuStrip = BuildTrayMenu(), Visible = true };
             WireTrayActivation();
             return;
         }
@@ -1936,13 +1934,12 @@ public class MainForm : Form
         nint handle = bitmap.GetHicon();
         try
         {
-            ContextMenuStrip menu = BuildTrayMenu();
             _trayIcon = new NotifyIcon
             {
                 Icon = (Icon)Icon.FromHandle(handle).Clone(),
                 Text = _skin.WindowTitle,
                 Visible = true,
-                ContextMenuStrip = menu,
+                ContextMenuStrip = BuildTrayMenu(),
             };
             WireTrayActivation();
         }

@@ -143,12 +143,8 @@ internal static class IntegrityBaseline
     /// </summary>
     private static string Sign(IntegrityBaselineDocument document)
     {
-        var canonicalForm = CanonicalForm(document);
-        var message = Encoding.UTF8.GetBytes(canonicalForm);
-        var privateKey = Encoding.UTF8.GetBytes(Secret);
-        using var hmac = new HMACSHA256(privateKey);
-        var hash = hmac.ComputeHash(message);
-        return Convert.ToHexString(hash);
+        using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(Secret));
+        return Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(CanonicalForm(document))));
     }
 
     // Normalise, whatever slash the manifest or the caller used, and never rooted.
